@@ -21,7 +21,7 @@ namespace MELVEZO.Stubs
 			int b;
 			while ((b = linea.ReadByte()) >= 0)
 			{
-				if (b == ENQ) Enviar(STX, Status(), error, ETX, Lrc(new[] { Status(), error }));
+				if (b == ENQ) Trama(new[] { Status(), error });
 				else if (b == STX) Comando();
 				// Any other byte, such as the host's closing ACK, is ignored.
 			}
@@ -54,7 +54,7 @@ namespace MELVEZO.Stubs
 			string texto = Encoding.ASCII.GetString(cmd.ToArray());
 			if (texto.StartsWith("S"))
 			{
-				Trama("Comandos: " + diario.Count + "\nUltimo: " + (diario.Count == 0 ? "" : diario[diario.Count - 1]) + "\n");
+				Trama(Encoding.ASCII.GetBytes("Comandos: " + diario.Count + "\nUltimo: " + (diario.Count == 0 ? "" : diario[diario.Count - 1]) + "\n"));
 			}
 			else if (texto == "I0X" || texto == "I0Z")
 			{
@@ -62,7 +62,7 @@ namespace MELVEZO.Stubs
 				while ((b = linea.ReadByte()) >= 0 && b != ACK) { }
 				StringBuilder reporte = new StringBuilder();
 				foreach (string comando in diario) reporte.Append(comando + "\n");
-				Trama(reporte.ToString());
+				Trama(Encoding.ASCII.GetBytes(reporte.ToString()));
 				if (texto == "I0Z") diario.Clear();
 			}
 			else
@@ -71,9 +71,9 @@ namespace MELVEZO.Stubs
 				Enviar(ACK);
 			}
 		}
-		static void Trama(string texto)
+		// STX data ETX LRC: the ENQ answer (status, error) and every text frame.
+		static void Trama(byte[] datos)
 		{
-			byte[] datos = Encoding.ASCII.GetBytes(texto);
 			List<byte> trama = new List<byte> { STX };
 			trama.AddRange(datos);
 			trama.Add(ETX);
