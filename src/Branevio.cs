@@ -116,10 +116,11 @@ namespace MELVEZO
 		private string DarStatus_Error(int st, int er)
 		{
 			// Each raw byte is mapped to a two-digit status code. An unlisted value leaves status
-			// as it was from the previous call.
+			// null.
+			status = null; error = null;
 			if (st == 48) { status = "00"; } else if (st == 64) { status="01"; } else if (st == 65) { status = "02"; } else if (st == 66) { status = "03"; } else if (st == 96) { status = "04"; } else if (st == 97) { status = "05"; } else if (st == 98) { status = "06"; } else if (st == 112) { status = "07"; } else if (st == 113) { status = "08"; } else if (st == 114) { status = "09"; } else if (st == 108) { status = "10"; } else if (st == 109) { status = "11"; } else if (st == 110) { status = "12"; };
 			
-		    // Both 65 and 71 map to error "01". An unlisted byte keeps the previous error.
+		    // Both 65 and 71 map to error "01". An unlisted byte leaves error null.
 		    if (er == 64) { error = "00"; }else if(er == 65){ error = "01"; }else if(er == 66){ error = "02";  }else if(er == 67){ error = "03";  }else if(er == 80){ error = "50";  }else if(er == 84){ error = "54";  }else if(er == 88){ error = "58";  }else if(er == 92){ error = "5C";  }else if(er == 96){ error = "60";  }else if(er == 100){ error = "64"; }else if(er == 108){ error = "6C"; }else if(er == 112){ error = "70"; }else if(er == 128){ error = "80"; }else if(er == 137){ error = "89"; }else if(er == 144){ error = "90"; }else if(er == 145){ error = "91"; }else if(er == 153){ error = "99"; }else if(er == 71){ error = "01"; };
 			status_Error = status + "   " + error;
 			return status_Error;
@@ -138,6 +139,8 @@ namespace MELVEZO
 				Port.ReadBufferSize = 256;
 				Port.WriteBufferSize = 256;
 				Port.Encoding = System.Text.Encoding.Default;
+				// A read that gets no byte within 5 s ends in a TimeoutException.
+				Port.ReadTimeout = 5000;
 				// DTR and RTS are raised only after Open. comPort and statusPort are set only on
 				// success.
 				Port.Open();
@@ -152,6 +155,10 @@ namespace MELVEZO
 				return false;
 			}
 			catch (System.UnauthorizedAccessException)
+			{
+				return false;
+			}
+			catch (System.ArgumentNullException)
 			{
 				return false;
 			}
@@ -170,9 +177,9 @@ namespace MELVEZO
 		    char S;
 		    int L;
 		    int st,er;	
-		    // This reopens with the last successfully opened name. If no open ever succeeded,
-		    // ComPort is null.
-		    if (!StatusPort) OpenFpctrl(ComPort);
+		    // This reopens with the last successfully opened name and fails when that open fails.
+		    // If no open ever succeeded, ComPort is null.
+		    if (!StatusPort && !OpenFpctrl(ComPort)) return false;
 		    S = ' ';
 		    // 5 (ENQ) asks for status. The reply is ACK, status, error and two more bytes, read
 		    // one at a time with pauses.
@@ -213,9 +220,9 @@ namespace MELVEZO
 			Do_XOR(cmd);
 			Mensaje = STX + cmd + ETX + LRC;
 			Port.Write(Mensaje);
-			// Only a single 6 (ACK) byte counts as success. Any other byte reports error code 89.
-			// ReadChar blocks until a byte arrives.
-			Lenght = Port.ReadChar();            
+			// Only a single 6 (ACK) byte counts as success. Any other byte, or none within the
+			// read timeout, reports error code 89.
+			try { Lenght = Port.ReadChar(); } catch (System.TimeoutException) { Lenght = 0; }
 			if (Lenght == 6)
 			{
 				envio = "Status: 00  Error: 00";
@@ -237,8 +244,8 @@ namespace MELVEZO
 			int cont = 0;
 			try
 			{
-				FileStream fs = new FileStream(file, System.IO.FileMode.Open, System.IO.FileAccess.Read);
-				StreamReader reader = new StreamReader(fs);
+				using FileStream fs = new FileStream(file, System.IO.FileMode.Open, System.IO.FileAccess.Read);
+				using StreamReader reader = new StreamReader(fs);
 				// The inner loop reads to end of file, so the outer loop runs once. Each line is
 				// sent as one framed command, blank lines included.
 				while (reader.Peek() > -1)
@@ -276,20 +283,19 @@ namespace MELVEZO
 			int Lenght = 0;
 			try
 			{
-				StreamWriter writer = new StreamWriter(file);
+				using StreamWriter writer = new StreamWriter(file);
 				Lenght = SendCmd_Archivos(Cmd);
 				int MyChar = 0;
 				char varchar = (char)(32);
 				string Menssage = "";
-				// The reply count from SendCmd_Archivos drops by one here. The loop then skips
-				// index 0 and the last two of the remaining bytes, and the single byte left over
-				// is read after the loop.
-				Lenght--;
+				// The loop reads all but the last byte and keeps those between index 0 (STX) and
+				// the last two (ETX, LRC). The last byte is read after the loop.
 				int L2 = Lenght - 2;
 				int L3 = Lenght - 1;
+				Lenght--;
 			    // If SendCmd_Archivos returned 0, for example after an exception it caught, Lenght
-			    // becomes -1. The loop is then skipped, but the ReadChar after it still waits for
-			    // a byte.
+			    // becomes -1. The loop is then skipped, and the ReadChar after it fails when no
+			    // byte comes within the read timeout.
 			    while (Cont < Lenght)        
 				{
 					MyChar = Port.ReadChar();
@@ -320,6 +326,11 @@ namespace MELVEZO
 				estado = "Error... " + ex.Message;
 				return false;
 			}
+			catch (System.TimeoutException ex)
+			{
+				estado = "Error... " + ex.Message;
+				return false;
+			}
 		   
 		}
 		//----------------------------------------------------------------------------------------
@@ -333,7 +344,7 @@ namespace MELVEZO
 			int Lenght =0;
 			try
 			{
-				StreamWriter writer = new StreamWriter(file);
+				using StreamWriter writer = new StreamWriter(file);
 				SendCmd_Archivos(Cmd);				
 				// The first reply byte is dropped before ACK (6) is sent to ask for the report
 				// data.
@@ -348,7 +359,7 @@ namespace MELVEZO
 				int MyChar = 0;
 				char varchar = (char)(32);
 				string Menssage = "";
-				// L2 and L3 are taken before the decrement here, unlike in UploadStatusCmd. With
+				// L2 and L3 are taken before the decrement, as in UploadStatusCmd. With
 				// 10 buffered bytes, indexes 0, 8 and 9 are skipped, the loop runs to index 8, and
 				// the one remaining byte is read after it.
 				int L2 = Lenght - 2;
@@ -377,6 +388,11 @@ namespace MELVEZO
 				return false;
 			}
 			catch (System.ArgumentNullException ex)
+			{
+				estado = "Error... " + ex.Message;
+				return false;
+			}
+			catch (System.TimeoutException ex)
 			{
 				estado = "Error... " + ex.Message;
 				return false;
@@ -415,8 +431,7 @@ namespace MELVEZO
                     Thread.Sleep(500);
 		            Port.ReadChar();
 		            DarStatus_Error(st, er);
-		            // status and error only stay null when no earlier call has set them and both
-		            // bytes are unlisted.
+		            // status or error is null when its byte is unlisted.
 		            if (status != null && error != null)
 		            {
                         estado         = "OK...";

@@ -55,6 +55,7 @@ namespace MELVEZO.Tests
 		{
 			Assert.True(Abrir(Impresora).CheckFprinter());
 			Assert.False(Abrir(SinImpresora).CheckFprinter());
+			Assert.False(Abrir("/dev/ttyNOPE").CheckFprinter());
 		}
 		//----------------------------------------------------------------------------------------
 		[Fact]
@@ -65,6 +66,7 @@ namespace MELVEZO.Tests
 			Assert.Equal("Status: 00  Error: 00", b.Envio);
 			Assert.False(b.SendCmd(""));
 			Assert.Equal("Status: 00  Error: 89", b.Envio);
+			Assert.False(Abrir(SinImpresora).SendCmd("Venta 1"));
 		}
 		//----------------------------------------------------------------------------------------
 		[Fact]
@@ -94,6 +96,7 @@ namespace MELVEZO.Tests
 			Assert.True(b.UploadStatusCmd("S1", archivo));
 			Assert.Equal("OK...", b.Estado);
 			Assert.Matches("^Comandos: [1-9][0-9]*Ultimo: Total 1$", File.ReadAllText(archivo).TrimEnd());
+			Assert.False(Abrir(SinImpresora).UploadStatusCmd("S1", archivo));
 		}
 		//----------------------------------------------------------------------------------------
 		[Fact]
@@ -104,6 +107,7 @@ namespace MELVEZO.Tests
 			Assert.EndsWith("Reporte 1", Reporte(b, "I0X"));
 			Reporte(b, "I0Z");
 			Assert.Equal("", Reporte(b, "I0X"));
+			Assert.False(Abrir(SinImpresora).UploadReportCmd("I0X", Path.Combine(carpeta, "sin")));
 		}
 		//----------------------------------------------------------------------------------------
 		[Fact]

@@ -54,7 +54,7 @@ namespace MELVEZO.Stubs
 			string texto = Encoding.ASCII.GetString(cmd.ToArray());
 			if (texto.StartsWith("S"))
 			{
-				Trama(Encoding.ASCII.GetBytes("Comandos: " + diario.Count + "\nUltimo: " + (diario.Count == 0 ? "" : diario[diario.Count - 1]) + "\n"));
+				Trama(Encoding.ASCII.GetBytes("Comandos: " + diario.Count + "\nUltimo: " + (diario.Count == 0 ? "" : diario[diario.Count - 1])));
 			}
 			else if (texto == "I0X" || texto == "I0Z")
 			{
