@@ -63,28 +63,15 @@ namespace MELVEZO
 		//----------------------------------------------------------------------------------------
 		private void Do_XOR(string cmd)
 		{
-			char[] chStr;
-			string Before = "";
-			string After = "";
-			int MyChar = 0;
 			int XOR = 0;
-			int n = 0;
-			chStr = cmd.ToCharArray();
-			foreach (char c in chStr)
+			foreach (char c in cmd)
 			{
-				MyChar = c;
-				Before = MyChar.ToString();
-				// After is empty only on the first pass, so the first character seeds XOR and each
-				// later one is folded in. n and the string copies play no part in the result.
-				if (After != "") { XOR = XOR ^ MyChar; } else { XOR = MyChar;}
-				After = Before;
-				n++;
+				XOR = XOR ^ c;
 			}
 			// The LRC is the XOR of every character of cmd and then of ETX (3), so STX is not
 			// covered. Example: cmd "AB" gives 65 ^ 66 = 3, then 3 ^ 3 = 0. An empty cmd leaves
 			// XOR at 0 and gives an LRC of 3.
-			int resul = XOR ^ 3;
-			LRC = (char)(resul);
+			LRC = (char)(XOR ^ ETX);
 		}
 		//----------------------------------------------------------------------------------------
         private int SendCmd_Archivos(string cmd)
