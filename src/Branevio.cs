@@ -201,7 +201,7 @@ namespace MELVEZO
 		//----------------------------------------------------------------------------------------
 		public bool SendCmd(string cmd)  
 		{
-			int Lenght;
+			int Respuesta;
 			STX = (char)(2);
 			ETX = (char)(3);
 			Do_XOR(cmd);
@@ -209,8 +209,8 @@ namespace MELVEZO
 			Port.Write(Mensaje);
 			// Only a single 6 (ACK) byte counts as success. Any other byte, or none within the
 			// read timeout, reports error code 89.
-			try { Lenght = Port.ReadChar(); } catch (System.TimeoutException) { Lenght = 0; }
-			if (Lenght == 6)
+			try { Respuesta = Port.ReadChar(); } catch (System.TimeoutException) { Respuesta = 0; }
+			if (Respuesta == 6)
 			{
 				envio = "Status: 00  Error: 00";
 				return true;
