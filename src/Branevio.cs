@@ -167,7 +167,6 @@ namespace MELVEZO
 		    // This reopens with the last successfully opened name and fails when that open fails.
 		    // If no open ever succeeded, ComPort is null.
 		    if (!StatusPort && !OpenFpctrl(ComPort)) return false;
-		    S = ' ';
 		    // 5 (ENQ) asks for status. The reply is ACK, status, error and two more bytes, read
 		    // one at a time with pauses.
 		    S = (char)(5);
@@ -394,10 +393,9 @@ namespace MELVEZO
 		    char S = (char)(5);
 		    int Lenght = 0;
 		    int st, er;
-	    	string envio = S + "";
 		    try
 		    {
-		        Port.Write(envio);
+		        Port.Write(S.ToString());
 		        // This first BytesToRead read is overwritten after the pause, so only the second
 		        // one counts.
 		        Lenght = Port.BytesToRead;
